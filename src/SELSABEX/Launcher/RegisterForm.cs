@@ -480,7 +480,7 @@ namespace SELSABEX.Launcher
                         DiagLog.Important("[LAUNCHER] login for redeem failed: " + LoginFeedback.Detail(ex));
                         if (IsDisposed) return;
                         LoginFeedback f = LoginFeedback.From(ex, false);
-                        if (f != null) Notify(f.IsError ? Tone.Error : Tone.Warn, f.Message);
+                        if (f != null) Notify(f.IsError ? Tone.Error : Tone.Warning, f.Message);
                         else Fail(ex, "");
                         // The early returns still pass through finally, which resets busy and the
                         // loading state.

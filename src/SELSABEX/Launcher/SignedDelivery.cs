@@ -12,6 +12,8 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Shared;
+using _i;
+using Backend = _i.Backend;
 
 namespace SELSABEX.Launcher
 {

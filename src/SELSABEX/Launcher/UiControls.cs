@@ -7,7 +7,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using SELSABEX.Launcher.Backend;
+using _i.Backend;
 
 namespace SELSABEX.Launcher {
     // A square check box with a check mark. It carries its own Checked
@@ -109,7 +109,7 @@ namespace SELSABEX.Launcher {
         private readonly bool secret;
         private bool hover, reveal, eyeHover;
 
-        internal ModernTextBox(string placeholder, Glyph icon, bool secret) {
+        internal ModernTextBox(string placeholder, Glyph icon, bool secret = false) {
             this.icon = icon;
             this.secret = secret;
             Height = 46;
