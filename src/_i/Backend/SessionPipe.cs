@@ -294,7 +294,7 @@ namespace _i.Backend
 
         internal static async Task<ClientBootstrap> Receive(string name, int parent)
         {
-            if (!name.StartsWith("SELSABEX-") || !Guid.TryParseExact(name.Substring(4), "N", out _) || parent <= 0)
+            if (!name.StartsWith("SELSABEX-") || !Guid.TryParseExact(name.Substring("SELSABEX-".Length), "N", out _) || parent <= 0)
                 throw new ArgumentException("Invalid bootstrap arguments");
             using (var pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut,
                        PipeOptions.Asynchronous))
