@@ -27,7 +27,7 @@ namespace SELSABEX.Launcher.Tests
         internal static async Task<string> Account(BackendClient client)
         {
             string name = "u" + Guid.NewGuid().ToString("N").Substring(0, 10);
-            await client.Register(name, name + "@example.com", Password, "pet", Answer);
+            await client.Register(name, name + "@example.com", Password, "pet", Answer).ConfigureAwait(false);
             return name + "@example.com";
         }
 

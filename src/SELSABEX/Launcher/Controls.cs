@@ -131,10 +131,11 @@ namespace SELSABEX.Launcher {
 
         internal TitleBar(Icon icon, string caption, bool closable) {
             this.icon = icon;
-            Text = caption;
-            Font = Ui.Font(9.5f, FontStyle.Regular);
+            // The close box comes first, since setting the font already lays the bar out.
             CloseButton = new CloseBox { Visible = closable };
             Controls.Add(CloseButton);
+            Text = caption;
+            Font = Ui.Font(9.5f, FontStyle.Regular);
         }
 
         internal Control CloseButton { get; }

@@ -1,0 +1,157 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using _i.Backend;
+using Stubs;
+using Xunit;
+using static SELSABEX.Launcher.Tests.Driver;
+
+namespace SELSABEX.Launcher.Tests
+{
+    // Each job of the main window, driven through the real forms under Xvfb against the
+    // in-process stand-in, with the window built as Program builds it.
+    public class LauncherJobTests
+    {
+        static void WithLauncher(Action<BackendStub, BackendClient, LauncherForm> job)
+        {
+            OnUiThread(() =>
+            {
+                using (var stub = StandIn.Start())
+                using (var client = new BackendClient(stub.BaseUri))
+                using (var launcher = new LauncherForm(client, stub.ReleasePublicKey, "SELSABEX.Host.exe", StandIn.Folder()))
+                {
+                    launcher.Show();
+                    job(stub, client, launcher);
+                }
+            });
+        }
+
+        static void SignIn(BackendClient client, LauncherForm launcher, string email, string password)
+        {
+            Type(launcher, "email", email);
+            Type(launcher, "password", password);
+            Click(launcher, "login");
+            Until(() => client.HasSession && Field<Label>(launcher, "state").Visible, "signed in");
+        }
+
+        [Fact]
+        public void SignInWithTheTypedFieldsShowsTheFreeStateAndAnEmptyPasswordIsAskedFor()
+        {
+            WithLauncher((stub, client, launcher) =>
+            {
+                string email = StandIn.Account(client).Result;
+                Type(launcher, "email", email);
+                Click(launcher, "login");
+                Assert.Equal("Hãy nhập mật khẩu.", Banner(launcher));
+                Assert.False(client.HasSession);
+
+                SignIn(client, launcher, email, StandIn.Password);
+                Assert.Equal(email, Field<Label>(launcher, "account").Text);
+                Assert.Equal("Trạng thái: Free", Field<Label>(launcher, "state").Text);
+                Assert.False(Field<ModernTextBox>(launcher, "email").Visible);
+            });
+        }
+
+        [Fact]
+        public void RegisterFormCreatesAnAccountThatThenSignsIn()
+        {
+            WithLauncher((stub, client, launcher) =>
+            {
+                string name = "reg" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                Modal<RegisterForm>(launcher, "register", form =>
+                {
+                    Until(() => Field<ModernButton>(form, "submit").Enabled, "questions loaded");
+                    Type(form, "username", name);
+                    Type(form, "email", name + "@example.com");
+                    Type(form, "password", StandIn.Password);
+                    Type(form, "confirm", StandIn.Password);
+                    Type(form, "answer", StandIn.Answer);
+                    Click(form, "submit");
+                    Until(() => form.DialogResult == DialogResult.OK, "account created");
+                });
+                Assert.Equal(name + "@example.com", Field<ModernTextBox>(launcher, "email").Text);
+                Assert.Contains("Đã tạo tài khoản", Banner(launcher));
+
+                SignIn(client, launcher, name + "@example.com", StandIn.Password);
+            });
+        }
+
+        [Fact]
+        public void RecoveryFormsThreeStepsSetANewPasswordThatThenSignsIn()
+        {
+            WithLauncher((stub, client, launcher) =>
+            {
+                string email = StandIn.Account(client).Result;
+                Type(launcher, "email", email);
+                Modal<RecoveryForm>(launcher, "recover", form =>
+                {
+                    Click(form, "primary");
+                    Until(() => Field<ModernTextBox>(form, "answer").Visible, "question asked");
+                    Type(form, "answer", StandIn.Answer);
+                    Click(form, "primary");
+                    Until(() => Field<ModernTextBox>(form, "password").Visible, "answer accepted");
+                    Type(form, "password", "mat-khau-moi-456");
+                    Type(form, "confirm", "mat-khau-moi-456");
+                    Click(form, "primary");
+                    Until(() => form.DialogResult == DialogResult.OK, "password reset");
+                });
+                Assert.Equal(email, Field<ModernTextBox>(launcher, "email").Text);
+
+                SignIn(client, launcher, email, "mat-khau-moi-456");
+            });
+        }
+
+        [Fact]
+        public void RedeemFormSignsInFirstShowsTheRefusalThenAddsTheDaysOfAnAddedCode()
+        {
+            WithLauncher((stub, client, launcher) =>
+            {
+                stub.AddGiftCode("SELSABEX-TEST1-TEST2-TEST3-TEST4", 30);
+                string email = StandIn.Account(client).Result;
+                Type(launcher, "email", email);
+                Type(launcher, "password", StandIn.Password);
+                Modal<RedeemForm>(launcher, "redeem", form =>
+                {
+                    Type(form, "code", "SELSABEX-NOPE1-NOPE2-NOPE3-NOPE4");
+                    Click(form, "submit");
+                    Until(() => Banner(form).Contains("Mã không hợp lệ"), "code refused");
+                    Assert.True(client.HasSession);
+
+                    Type(form, "code", "SELSABEX-TEST1-TEST2-TEST3-TEST4");
+                    Click(form, "submit");
+                    Until(() => form.DialogResult == DialogResult.OK, "code redeemed");
+                });
+                Assert.StartsWith("Đã cộng 30 ngày.", Banner(launcher));
+            });
+        }
+
+        [Fact]
+        public void StartVerifiesAndExtractsTheReleaseThenShowsTheLicenceRefusal()
+        {
+            WithLauncher((stub, client, launcher) =>
+            {
+                SignIn(client, launcher, StandIn.Account(client).Result, StandIn.Password);
+                Click(launcher, "start");
+                Until(() => Banner(launcher) == "Cần phiên Auto còn hiệu lực.", "licence refused");
+
+                string releases = Path.Combine(Field<string>(launcher, "dataRoot"), "cache", "releases");
+                Assert.Equal(3, Directory.GetFiles(Directory.GetDirectories(releases).Single()).Length);
+                Assert.True(client.HasSession);
+            });
+        }
+
+        [Fact]
+        public void SignOutReturnsToTheSignedOutView()
+        {
+            WithLauncher((stub, client, launcher) =>
+            {
+                SignIn(client, launcher, StandIn.Account(client).Result, StandIn.Password);
+                Click(launcher, "logout");
+                Until(() => Field<ModernTextBox>(launcher, "email").Visible, "signed out");
+                Assert.False(client.HasSession);
+                Assert.False(Field<Label>(launcher, "state").Visible);
+            });
+        }
+    }
+}
