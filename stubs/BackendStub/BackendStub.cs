@@ -128,7 +128,7 @@ namespace Stubs
                             ? (object)new { detail = new { code = refusal.Code, message = refusal.Message, retry_after_seconds = refusal.RetryAfter } }
                             : new { detail = new { code = refusal.Code, message = refusal.Message } };
                     }
-                    catch (ArgumentException)
+                    catch (Exception malformed) when (malformed is ArgumentException || malformed is InvalidOperationException)
                     {
                         response.StatusCode = 400;
                         reply = new { detail = new { code = "BAD_REQUEST", message = "Yêu cầu không hợp lệ." } };
