@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using _i.Backend;
 using Stubs;
@@ -66,6 +67,18 @@ namespace SELSABEX.Launcher.Tests
                     Type(form, "email", name + "@example.com");
                     Type(form, "password", StandIn.Password);
                     Type(form, "confirm", StandIn.Password);
+                    // The question is chosen with the mouse: a click opens the list, a release on
+                    // the second row commits it. Under Mono the list must then give the keyboard
+                    // back, or the answer's keys go to the hidden list.
+                    var question = Field<ModernSelect>(form, "question");
+                    Click(question);
+                    var drop = (ToolStripDropDown)typeof(ModernSelect).GetField("drop", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(question);
+                    var list = (ListBox)((ToolStripControlHost)drop.Items[0]).Control;
+                    typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(list, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 20, 36 + 10, 0) });
+                    Assert.Same(list.Items[1], question.Selected);
+                    Assert.False(drop.Visible);
+                    Assert.Null(typeof(Application).GetProperty("KeyboardCapture", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
                     Type(form, "answer", StandIn.Answer);
                     Click(form, "submit");
                     Until(() => form.DialogResult == DialogResult.OK, "account created");

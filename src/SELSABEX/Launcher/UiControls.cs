@@ -435,7 +435,7 @@ namespace SELSABEX.Launcher {
             ToolStripControlHost host = new ToolStripControlHost(list) {
                 Margin = Padding.Empty, Padding = Padding.Empty, AutoSize = false, Size = list.Size
             };
-            ToolStripDropDown menu = new ToolStripDropDown { Padding = Padding.Empty, DropShadowEnabled = false, BackColor = Theme.Field };
+            EscapableDropDown menu = new EscapableDropDown { Padding = Padding.Empty, DropShadowEnabled = false, BackColor = Theme.Field };
             drop = menu;
             menu.Items.Add(host);
             // Mouse movement moves the highlight only. Nothing is chosen until MouseUp.
@@ -448,10 +448,16 @@ namespace SELSABEX.Launcher {
                 int i = list.IndexFromPoint(e.Location);
                 if (i >= 0) Choose(i);
                 menu.Close();
+                // Mono's Close only hides the list and keeps the keyboard captured; its Escape dismiss releases it.
+                menu.Escape();
             };
             // The open state changes the border, so closing needs a repaint.
             menu.Closed += (s, e) => Invalidate();
             menu.Show(this, new Point(0, Height + 4));
+        }
+
+        private sealed class EscapableDropDown : ToolStripDropDown {
+            internal void Escape() { ProcessDialogKey(Keys.Escape); }
         }
 
         protected override void OnPaint(PaintEventArgs e) {
