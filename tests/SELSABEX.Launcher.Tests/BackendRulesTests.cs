@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO.Pipes;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -116,6 +118,18 @@ namespace SELSABEX.Launcher.Tests
 
             lane.Release();
             Assert.True(next.Wait(5000));
+        }
+
+        [Fact]
+        public void ReceiveConnectsToAPipeNamedAsSendNamesIt()
+        {
+            string name = "SELSABEX-" + Guid.NewGuid().ToString("N");
+            using (var server = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+            {
+                Task accepted = server.WaitForConnectionAsync();
+                SessionPipe.Receive(name, Process.GetCurrentProcess().Id);
+                Assert.True(accepted.Wait(15000));
+            }
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using _i.Backend;
 using Stubs;
@@ -87,6 +88,60 @@ namespace SELSABEX.Launcher.Tests
                 Assert.Contains("Đã tạo tài khoản", Banner(launcher));
 
                 SignIn(client, launcher, name + "@example.com", StandIn.Password);
+            });
+        }
+
+        // Records what escapes a handler posted to the UI thread, where the app would crash.
+        sealed class Escapes : SynchronizationContext
+        {
+            readonly WindowsFormsSynchronizationContext ui = new WindowsFormsSynchronizationContext();
+            internal Exception Escaped;
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                ui.Post(s => { try { d(s); } catch (Exception error) { Escaped = error; } }, state);
+            }
+        }
+
+        [Fact]
+        public void RegistrationDialogClosedWhileItsRequestIsOutLetsNoErrorEscape()
+        {
+            OnUiThread(() =>
+            {
+                // Mono puts its own context in place as a form's handle is made; this one follows.
+                var context = new Escapes();
+                BackendStub gone = StandIn.Start();
+                gone.Dispose();
+                using (var stub = StandIn.Start())
+                using (var unreachable = new BackendClient(gone.BaseUri))
+                using (var client = new BackendClient(stub.BaseUri))
+                {
+                    // Closed before the questions arrive, and they fail.
+                    var loading = new RegistrationDialog(unreachable);
+                    loading.Shown += delegate { loading.Dispose(); };
+                    IntPtr made = loading.Handle;
+                    SynchronizationContext.SetSynchronizationContext(context);
+                    loading.Show();
+                    int pumps = 0;
+                    Until(() => Field<Label>(loading, "state").Text == "Không tải được câu hỏi bảo mật." && ++pumps > 5, "questions failed");
+                    Assert.Null(context.Escaped);
+
+                    // Closed while the account is being created.
+                    var registering = new RegistrationDialog(client);
+                    registering.Show();
+                    Until(() => Field<Button>(registering, "submit").Enabled, "questions loaded");
+                    string name = "dlg" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                    Field<TextBox>(registering, "username").Text = name;
+                    Field<TextBox>(registering, "email").Text = name + "@example.com";
+                    Field<TextBox>(registering, "password").Text = StandIn.Password;
+                    Field<TextBox>(registering, "confirm").Text = StandIn.Password;
+                    Field<TextBox>(registering, "answer").Text = StandIn.Answer;
+                    SynchronizationContext.SetSynchronizationContext(context);
+                    Click(registering, "submit");
+                    registering.Dispose();
+                    pumps = 0;
+                    Until(() => Field<Label>(registering, "state").Text == "Đăng ký chưa hoàn tất." && ++pumps > 5, "register answered");
+                    Assert.Null(context.Escaped);
+                }
             });
         }
 

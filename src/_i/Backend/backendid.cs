@@ -157,7 +157,8 @@ namespace _i.Backend
 				state.Text				= "";
 			} catch(Exception error) {
 				state.Text = "Không tải được câu hỏi bảo mật.";
-				AccountDialogLayout.Error(this, error);
+				if(!IsDisposed)
+					AccountDialogLayout.Error(this, error);
 			}
 		}
 
@@ -198,7 +199,8 @@ namespace _i.Backend
 				Close();
 			} catch(Exception error) {
 				state.Text = "Đăng ký chưa hoàn tất.";
-				AccountDialogLayout.Error(this, error);
+				if(!IsDisposed)
+					AccountDialogLayout.Error(this, error);
 			} finally {
 				// The IsDisposed check keeps the finally block from touching a disposed form.
 				if(!IsDisposed)
