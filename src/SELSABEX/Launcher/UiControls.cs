@@ -194,7 +194,7 @@ namespace SELSABEX.Launcher {
         private Rectangle EyeRect { get { return new Rectangle(Width - 44, 0, 44, Height); } }
 
         protected override void OnMouseEnter(EventArgs e) { TrackHover(); base.OnMouseEnter(e); }
-        protected override void OnMouseLeave(EventArgs e) { TrackHover(); eyeHover = false; base.OnMouseLeave(e); }
+        protected override void OnMouseLeave(EventArgs e) { TrackHover(); eyeHover = false; Cursor = Cursors.IBeam; base.OnMouseLeave(e); }
 
         protected override void OnMouseMove(MouseEventArgs e) {
             bool over = secret && EyeRect.Contains(e.Location);
@@ -319,10 +319,10 @@ namespace SELSABEX.Launcher {
                         // Info draws a stem with the dot above it. The final branch, for any other
                         // tone, draws it with the dot below.
                         g.DrawLine(pen, 23, 21.5f, 23, 28);
-                        g.FillEllipse(new SolidBrush(back), 21.9f, 17.2f, 2.3f, 2.3f);
+                        using (SolidBrush dot = new SolidBrush(back)) g.FillEllipse(dot, 21.9f, 17.2f, 2.3f, 2.3f);
                     } else {
                         g.DrawLine(pen, 23, 18.5f, 23, 24.5f);
-                        g.FillEllipse(new SolidBrush(back), 21.9f, 26.2f, 2.3f, 2.3f);
+                        using (SolidBrush dot = new SolidBrush(back)) g.FillEllipse(dot, 21.9f, 26.2f, 2.3f, 2.3f);
                     }
                 }
             }
