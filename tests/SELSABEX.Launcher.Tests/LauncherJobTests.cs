@@ -121,6 +121,7 @@ namespace SELSABEX.Launcher.Tests
                     IntPtr made = loading.Handle;
                     SynchronizationContext.SetSynchronizationContext(context);
                     loading.Show();
+                    // The catch posts what escapes it after setting the state; a few more pumps run it.
                     int pumps = 0;
                     Until(() => Field<Label>(loading, "state").Text == "Không tải được câu hỏi bảo mật." && ++pumps > 5, "questions failed");
                     Assert.Null(context.Escaped);
