@@ -49,15 +49,7 @@ namespace SELSABEX.Launcher
             // The default idle timeout is 30 seconds, and zero or negative values are rejected.
             if (this.idleTimeout <= TimeSpan.Zero) throw new ArgumentOutOfRangeException("idleTimeout");
             // A caller-owned handler must enforce its own redirect and cookie policy.
-            HttpMessageHandler h = handler;
-            if (handler == null)
-            {
-                HttpClientHandler owned = new HttpClientHandler();
-                owned.AllowAutoRedirect = false;
-                owned.UseCookies = false;
-                h = owned;
-            }
-            http = new HttpClient(h);
+            http = new HttpClient(handler ?? new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
             // One timeout governs every response. A separate per-request timer
             // would race this read loop, dispose a valid stream mid-read, and
             // surface as an intermittent TaskCanceledException.
@@ -75,7 +67,7 @@ namespace SELSABEX.Launcher
             string lockPath = Path.Combine(root, "delivery.lock"); NoReparse(lockPath);
             // FileShare.None makes a second concurrent Prepare fail at this open instead of
             // sharing the data folder.
-            using (FileStream lock_ = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            using (FileStream deliveryLock = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
             // A server can stall while still keeping the TCP socket open. The
             // hard deadline aborts that cooperative work and prevents a
             // silently stuck operation from holding the launcher forever.
@@ -87,27 +79,27 @@ namespace SELSABEX.Launcher
                 // bytes instead of replacing them.
                 string raw; using (MemoryStream m = new MemoryStream()) { await Download(new Uri(backend, "/client/version"), m, 16*1024, timeout.Token).ConfigureAwait(false); raw = new UTF8Encoding(false, true).GetString(m.ToArray()); }
                 timeout.Token.ThrowIfCancellationRequested();
-                ReleaseManifest m2 = ReleaseManifest.Verify(raw, key, Now());
-                CheckRollback(root, m2);
+                ReleaseManifest manifest = ReleaseManifest.Verify(raw, key, Now());
+                CheckRollback(root, manifest);
                 // Keep a validated complete payload outside every release
                 // directory; releases are extracted from it below.
                 string cacheRoot = ArtifactCache.Root(dataRoot); SafeDirectory(cacheRoot);
                 string downloads = Path.Combine(cacheRoot, "downloads"); SafeDirectory(downloads);
-                string bundled = ArtifactCache.BundledArchive(m2.Sha256, dataRoot);
+                string bundled = ArtifactCache.BundledArchive(manifest.Sha256, dataRoot);
                 NoReparse(bundled);
                 // A bundled archive is used only when its size and hash match the manifest.
                 // Otherwise the cache path is keyed by the expected hash.
-                string zipPath = ValidArchive(bundled, m2) ? bundled : Path.Combine(downloads, m2.Sha256 + ".zip");
+                string zipPath = ValidArchive(bundled, manifest) ? bundled : Path.Combine(downloads, manifest.Sha256 + ".zip");
                 NoReparse(zipPath);
-                if (!ValidArchive(zipPath, m2))
+                if (!ValidArchive(zipPath, manifest))
                 {
-                    progress?.Invoke("Đang tải Client " + m2.Version + "...");
+                    progress?.Invoke("Đang tải Client " + manifest.Version + "...");
                     string part = Path.Combine(downloads, Guid.NewGuid().ToString("N") + ".part");
                     try
                     {
                         using (FileStream output = new FileStream(part, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-                            await Download(new Uri(m2.Url), output, m2.Size, timeout.Token, true, delegate(string pct){ progress?.Invoke("Đang tải Client " + m2.Version + ": " + pct); }).ConfigureAwait(false);
-                        if (!ValidArchive(part, m2)) throw new InvalidDataException("Sai kích thước hoặc SHA-256 của gói Client.");
+                            await Download(new Uri(manifest.Url), output, manifest.Size, timeout.Token, true, delegate(string pct){ progress?.Invoke("Đang tải Client " + manifest.Version + ": " + pct); }).ConfigureAwait(false);
+                        if (!ValidArchive(part, manifest)) throw new InvalidDataException("Sai kích thước hoặc SHA-256 của gói Client.");
                         // File.Move fails when the target exists, so a stale file with a
                         // mismatched hash is removed first.
                         if (File.Exists(zipPath)) File.Delete(zipPath);
@@ -124,7 +116,7 @@ namespace SELSABEX.Launcher
                 string releases = Path.Combine(cacheRoot, "releases"); SafeDirectory(releases);
                 // The name includes the sequence, so a new sequence gets its own directory even
                 // when the hash is unchanged.
-                string dir = Path.Combine(releases, m2.Sequence.ToString(CultureInfo.InvariantCulture) + "-" + m2.Sha256);
+                string dir = Path.Combine(releases, manifest.Sequence.ToString(CultureInfo.InvariantCulture) + "-" + manifest.Sha256);
                 NoReparse(dir);
                 List<FileStream> locks = null;
                 using (FileStream stream = new FileStream(zipPath, FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -132,7 +124,7 @@ namespace SELSABEX.Launcher
                     // The earlier ValidArchive check used a different handle. Hashing again
                     // through this FileShare.Read stream ties the size and hash to the exact bytes
                     // that are parsed and extracted, since no writer can open the file meanwhile.
-                    if (stream.Length != m2.Size || Hash(stream) != m2.Sha256) throw new InvalidDataException("Cached package changed");
+                    if (stream.Length != manifest.Size || Hash(stream) != manifest.Sha256) throw new InvalidDataException("Cached package changed");
                     // Hash leaves the stream at its end, and ReadExternalAttributes seeks freely,
                     // so the position is reset before each reader.
                     stream.Position = 0;
@@ -181,14 +173,14 @@ namespace SELSABEX.Launcher
                     string version = JsonField(metadata, "version");
                     string plaintextHash = JsonField(metadata, "plaintext_sha256");
                     string clientHash = JsonField(metadata, "selsabex_sha256");
-                    if (module != "selsabex-client" || ReleaseManifest.ParseVersion(version) != ReleaseManifest.ParseVersion(m2.Version))
+                    if (module != "selsabex-client" || ReleaseManifest.ParseVersion(version) != ReleaseManifest.ParseVersion(manifest.Version))
                         throw new InvalidDataException("Module id/version differs from signed manifest");
                     // The time check runs again because the download may take up to the 15-minute
                     // deadline. State is written last, so the rollback floor moves only for a
                     // fully verified release.
-                    timeout.Token.ThrowIfCancellationRequested(); m2.CheckTime(Now()); WriteState(root, m2);
+                    timeout.Token.ThrowIfCancellationRequested(); manifest.CheckTime(Now()); WriteState(root, manifest);
                     // Transfer locks only after all validation has completed.
-                    return new VerifiedPackage(dir, m2, locks, module, plaintextHash, clientHash);
+                    return new VerifiedPackage(dir, manifest, locks, module, plaintextHash, clientHash);
                 }
                 catch
                 {
@@ -503,7 +495,7 @@ namespace SELSABEX.Launcher
         /// The new state is written to a temporary file and swapped in with File.Replace, or moved
         /// into place the first time. The temporary file is removed if anything fails.
         /// </summary>
-        static void WriteState(string root, ReleaseManifest current) { byte[] sealed_ = ProtectedData.Protect(Encoding.UTF8.GetBytes(Backend.Json.Encode(new { sequence = current.Sequence, sha256 = current.Sha256, version = current.Version })), null, DataProtectionScope.CurrentUser); string path = Path.Combine(root, "accepted-release"); string newFile = Path.Combine(root, Guid.NewGuid().ToString("N") + ".state"); NoReparse(path); try { File.WriteAllBytes(newFile, sealed_); if (File.Exists(path)) File.Replace(newFile, path, null); else File.Move(newFile, path); } finally { if (File.Exists(newFile)) File.Delete(newFile); } }
+        static void WriteState(string root, ReleaseManifest current) { byte[] protectedState = ProtectedData.Protect(Encoding.UTF8.GetBytes(Backend.Json.Encode(new { sequence = current.Sequence, sha256 = current.Sha256, version = current.Version })), null, DataProtectionScope.CurrentUser); string path = Path.Combine(root, "accepted-release"); string newFile = Path.Combine(root, Guid.NewGuid().ToString("N") + ".state"); NoReparse(path); try { File.WriteAllBytes(newFile, protectedState); if (File.Exists(path)) File.Replace(newFile, path, null); else File.Move(newFile, path); } finally { if (File.Exists(newFile)) File.Delete(newFile); } }
         internal static long Now() { return DateTimeOffset.UtcNow.ToUnixTimeSeconds(); }
         /// <summary>
         /// HttpClient disposes its handler here, including a handler passed in by the caller.
