@@ -356,7 +356,7 @@ namespace _i.Backend
                         if (!response.IsSuccessStatusCode)
                         {
                             var detail = Json.Object(data, "detail"); var code = detail == null ? "" : Json.Text(detail, "code");
-                            var message2 = detail == null ? (data.ContainsKey("detail") && data["detail"] is string ? (string)data["detail"] : "Máy chủ từ chối yêu cầu.") : Json.Text(detail, "message");
+                            var errorMessage = detail == null ? (data.ContainsKey("detail") && data["detail"] is string ? (string)data["detail"] : "Máy chủ từ chối yêu cầu.") : Json.Text(detail, "message");
                             // The default is 5s, replaced by a Retry-After delta. A body
                             // retry_after_seconds between 1 and 86400 wins over both. For example,
                             // a header of 120 with a body value of 30 gives 30.
@@ -365,10 +365,10 @@ namespace _i.Backend
                                 retry = (int)Json.Number(detail, "retry_after_seconds");
                             // A 403 on the auth or licence endpoints means the server withdrew the session.
                             if (auth && response.StatusCode == HttpStatusCode.Forbidden && (path.StartsWith("/auth/") || path == "/client/license"))
-                            { Trace("403 " + path + " code=" + code + " -> server locked the account/session: sign out"); Invalidate(message2); }
+                            { Trace("403 " + path + " code=" + code + " -> server locked the account/session: sign out"); Invalidate(errorMessage); }
                             // HTTP 426 still proves the session was accepted, so presence is extended.
                             if (auth && response.StatusCode == HttpStatusCode.UpgradeRequired && access.Length > 0) ExtendPresence(sent);
-                            throw new ApiError((int)response.StatusCode, code, message2, retry) { Endpoint = path, MinimumVersion = detail == null ? "" : Json.Text(detail, "minimum_version") };
+                            throw new ApiError((int)response.StatusCode, code, errorMessage, retry) { Endpoint = path, MinimumVersion = detail == null ? "" : Json.Text(detail, "minimum_version") };
                         }
                         // Only authenticated calls made while a session is held extend presence.
                         if (auth && access.Length > 0) ExtendPresence(sent);
@@ -881,8 +881,8 @@ namespace _i.Backend
             // Under 10s maps to 1, under 30s to 2, under 60s to 3, under 90s to 4, under 120s to
             // 5, and anything longer to 6. A 45s outage therefore gives 3, which means a 30s
             // retry.
-            return failingSeconds < SlowTickSeconds + 0 ? 1 : failingSeconds < 30 ? 2
-                : failingSeconds < ReplayWindowSeconds + 0 ? 3 : failingSeconds < 90 ? 4
+            return failingSeconds < SlowTickSeconds ? 1 : failingSeconds < 30 ? 2
+                : failingSeconds < ReplayWindowSeconds ? 3 : failingSeconds < 90 ? 4
                 : failingSeconds < 120 ? 5 : 6;
         }
         private void CheckGeneration(int stamp)
