@@ -31,35 +31,35 @@ namespace SELSABEX.Launcher
             // 560-pixel client width: inner 496, half 240, right column at 288.
             int inner = ClientSize.Width - 64;
             int half = (inner - 16) / 2;
-            int right = 32 + half + 16;
+            int right = Gutter + half + 16;
 
             int y = Header("Đăng ký tài khoản", "Tạo tài khoản để sử dụng SELSABEX Auto.");
 
-            Caption("Tên đăng nhập", 32, y, half);
+            Caption("Tên đăng nhập", Gutter, y, half);
             Caption("Email", right, y, half);
             y += 22;
-            username.SetBounds(32, y, half, 46);
+            username.SetBounds(Gutter, y, half, 46);
             email.SetBounds(right, y, half, 46);
             y += 60;
 
-            Caption("Mật khẩu (ít nhất 8 ký tự)", 32, y, half);
+            Caption("Mật khẩu (ít nhất 8 ký tự)", Gutter, y, half);
             Caption("Nhập lại mật khẩu", right, y, half);
             y += 22;
-            password.SetBounds(32, y, half, 46);
+            password.SetBounds(Gutter, y, half, 46);
             confirm.SetBounds(right, y, half, 46);
             y += 60;
 
-            Caption("Câu hỏi bảo mật", 32, y, inner);
+            Caption("Câu hỏi bảo mật", Gutter, y, inner);
             y += 22;
-            question.SetBounds(32, y, inner, 46);
+            question.SetBounds(Gutter, y, inner, 46);
             y += 60;
 
-            Caption("Câu trả lời (ít nhất 8 ký tự)", 32, y, inner);
+            Caption("Câu trả lời (ít nhất 8 ký tự)", Gutter, y, inner);
             y += 22;
-            answer.SetBounds(32, y, inner, 46);
+            answer.SetBounds(Gutter, y, inner, 46);
             y += 70;
 
-            close.SetBounds(32, y, 120, 46);
+            close.SetBounds(Gutter, y, 120, 46);
             // The close button ends at 152, and submit starts 12 pixels later. Width inner - 132
             // makes submit end at 32 + inner, aligned with the fields above.
             submit.SetBounds(164, y, inner - 132, 46);
@@ -205,11 +205,11 @@ namespace SELSABEX.Launcher
 
             int inner = ClientSize.Width - 64;
             int y = Header("Khôi phục tài khoản", "");
-            captionA = Caption("", 32, y, inner);
+            captionA = Caption("", Gutter, y, inner);
             y += 22;
             int rowA = y;
             y += 60;
-            captionB = Caption("", 32, y, inner);
+            captionB = Caption("", Gutter, y, inner);
             y += 22;
             int rowB = y;
             y += 70;
@@ -217,15 +217,15 @@ namespace SELSABEX.Launcher
             // Each step shows one field from each row. Fields in the same row share bounds, so
             // ShowStep must hide all six before it shows a pair.
             foreach (var field in new ModernTextBox[] { email, question, password })
-                field.SetBounds(32, rowA, inner, 46);
+                field.SetBounds(Gutter, rowA, inner, 46);
             foreach (var field in new ModernTextBox[] { username, answer, confirm })
-                field.SetBounds(32, rowB, inner, 46);
+                field.SetBounds(Gutter, rowB, inner, 46);
 
             // The question is server data displayed for reading, not typing.
             question.Inner.ReadOnly = true;
             question.Inner.TabStop = false;
 
-            close.SetBounds(32, y, 120, 46);
+            close.SetBounds(Gutter, y, 120, 46);
             primary.SetBounds(164, y, inner - 132, 46);
             y += 46;
 
@@ -436,15 +436,15 @@ namespace SELSABEX.Launcher
             this.signIn = signIn;
             int inner = ClientSize.Width - 64;
             int y = Header("Nhập mã kích hoạt", "Cộng ngày cho tài khoản: " + account);
-            Caption("Mã do Admin/CTV gửi", 32, y, inner);
+            Caption("Mã do Admin/CTV gửi", Gutter, y, inner);
             y += 22;
-            code.SetBounds(32, y, inner, 46);
+            code.SetBounds(Gutter, y, inner, 46);
             y += 70;
             // Input is forced to upper case to match the uppercase code format. LooksValid checks
             // the trimmed text.
             code.Inner.CharacterCasing = CharacterCasing.Upper;
             code.Inner.MaxLength = 64;
-            close.SetBounds(32, y, 120, 46);
+            close.SetBounds(Gutter, y, 120, 46);
             submit.SetBounds(164, y, inner - 132, 46);
             y += 46;
 
