@@ -391,7 +391,7 @@ namespace SELSABEX.Launcher
                 // invalid bytes throw. Other names are decoded as Latin-1, one char per byte, and
                 // then limited to printable ASCII, where every single-byte code page gives the
                 // same result.
-                string name = ((flags & 0x0800) != 0 ? (Encoding)new UTF8Encoding(false, true) : Encoding.GetEncoding(28591)).GetString(central, position + 46, nameLength);
+                string name = ((flags & 0x0800) != 0 ? new UTF8Encoding(false, true) : Encoding.GetEncoding(28591)).GetString(central, position + 46, nameLength);
                 if ((flags & 0x0800) == 0 && name.Any(c => c > 126 || c < 32)) throw new InvalidDataException("Unexpected ZIP entry name");
                 if (result.ContainsKey(name)) throw new InvalidDataException("Duplicate ZIP entry");
                 result.Add(name, attributes);
