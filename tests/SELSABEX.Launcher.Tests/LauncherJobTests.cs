@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using _i.Backend;
 using Stubs;
@@ -102,6 +104,21 @@ namespace SELSABEX.Launcher.Tests
             }
         }
 
+        // Holds the requests to one path until Open, so that they are still out when the dialog is
+        // disposed, however fast the stand-in answers.
+        sealed class Gate : DelegatingHandler
+        {
+            readonly string path;
+            readonly TaskCompletionSource<bool> open = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            internal Gate(string path) : base(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { this.path = path; }
+            internal void Open() { open.TrySetResult(true); }
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                if (request.RequestUri.AbsolutePath == path) await open.Task.ConfigureAwait(false);
+                return await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
+            }
+        }
+
         [Fact]
         public void RegistrationDialogClosedWhileItsRequestIsOutLetsNoErrorEscape()
         {
@@ -111,13 +128,15 @@ namespace SELSABEX.Launcher.Tests
                 var context = new Escapes();
                 BackendStub gone = StandIn.Start();
                 gone.Dispose();
+                var questionsHeld = new Gate("/auth/recovery/questions");
+                var registerHeld = new Gate("/auth/register");
                 using (var stub = StandIn.Start())
-                using (var unreachable = new BackendClient(gone.BaseUri))
-                using (var client = new BackendClient(stub.BaseUri))
+                using (var unreachable = new BackendClient(gone.BaseUri, questionsHeld))
+                using (var client = new BackendClient(stub.BaseUri, registerHeld))
                 {
                     // Closed before the questions arrive, and they fail.
                     var loading = new RegistrationDialog(unreachable);
-                    loading.Shown += delegate { loading.Dispose(); };
+                    loading.Shown += delegate { loading.Dispose(); questionsHeld.Open(); };
                     IntPtr made = loading.Handle;
                     SynchronizationContext.SetSynchronizationContext(context);
                     loading.Show();
@@ -139,6 +158,7 @@ namespace SELSABEX.Launcher.Tests
                     SynchronizationContext.SetSynchronizationContext(context);
                     Click(registering, "submit");
                     registering.Dispose();
+                    registerHeld.Open();
                     pumps = 0;
                     Until(() => Field<Label>(registering, "state").Text == "Đăng ký chưa hoàn tất." && ++pumps > 5, "register answered");
                     Assert.Null(context.Escaped);
